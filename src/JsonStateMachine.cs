@@ -1,0 +1,69 @@
+using System.Collections.Generic;
+using System.Text;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace SerialPortMonitor
+{
+    public class JsonStateMachine
+    {
+        private StringBuilder _buffer = new StringBuilder();
+        private int _bracketCount = 0;
+        private bool _inString = false;
+        private char _stringDelim = '\0';
+
+        public List<JObject> Feed(string input)
+        {
+            var results = new List<JObject>();
+
+            for (int i = 0; i < input.Length; i++)
+            {
+                char c = input[i];
+                _buffer.Append(c);
+
+                if (_inString)
+                {
+                    if (c == _stringDelim && (i == 0 || input[i - 1] != '\\'))
+                    {
+                        _inString = false;
+                    }
+
+                    continue;
+                }
+                else if (c == '"' || c == '\'')
+                {
+                    _inString = true;
+                    _stringDelim = c;
+                    continue;
+                }
+
+                switch (c)
+                {
+                    case '{':
+                        _bracketCount++;
+                        break;
+
+                    case '}':
+                        _bracketCount--;
+
+                        if (_bracketCount == 0)
+                        {
+                            string jsonObject = _buffer.ToString();
+                            try
+                            {
+                                var jsonObj = JObject.Parse(jsonObject);
+                                results.Add(jsonObj);
+                                _buffer.Clear();
+                            }
+                            catch (JsonException)
+                            {
+                            }
+                        }
+                        break;
+                }
+            }
+
+            return results;
+        }
+    }
+}
