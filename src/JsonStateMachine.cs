@@ -57,6 +57,7 @@ namespace SerialPortMonitor
                             }
                             catch (JsonException)
                             {
+                                _buffer.Clear();
                             }
                         }
                         break;

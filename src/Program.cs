@@ -76,6 +76,7 @@ namespace SerialPortMonitor
                     else
                     {
                         Console.WriteLine("Invalid port number. Port default set 5000, using -p 5000 to change port");
+                        socketPort = 5000;
                     }
                     break;
                 }
@@ -275,6 +276,16 @@ namespace SerialPortMonitor
                     if (closePorts != null)
                     {
                         string[] portsToClose = closePorts.Select(p => p.ToString()).ToArray();
+                        lock (lockObj)
+                        {
+                            foreach (string portName in portsToClose)
+                            {
+                                if (serialPorts.ContainsKey(portName))
+                                {
+                                    serialPorts[portName].Close();
+                                }
+                            }
+                        }
                     }
                 }
             }
