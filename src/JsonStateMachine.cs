@@ -11,6 +11,7 @@ namespace SerialPortMonitor
         private int _bracketCount = 0;
         private bool _inString = false;
         private char _stringDelim = '\0';
+        private bool _escaped = false;
 
         public List<JObject> Feed(string input)
         {
@@ -19,11 +20,24 @@ namespace SerialPortMonitor
             for (int i = 0; i < input.Length; i++)
             {
                 char c = input[i];
+                if (_bracketCount == 0 && c != '{')
+                {
+                    continue;
+                }
+
                 _buffer.Append(c);
 
                 if (_inString)
                 {
-                    if (c == _stringDelim && (i == 0 || input[i - 1] != '\\'))
+                    if (_escaped)
+                    {
+                        _escaped = false;
+                    }
+                    else if (c == '\\')
+                    {
+                        _escaped = true;
+                    }
+                    else if (c == _stringDelim)
                     {
                         _inString = false;
                     }

@@ -20,6 +20,7 @@ namespace SerialPortMonitor
         private static TcpClient tcpClient;
         private static NetworkStream networkStream;
         private static object lockObj = new object();
+        private static object sendLock = new object();
         private static Dictionary<string, List<byte>> receiveData = new Dictionary<string, List<byte>>();
         private static bool running = true;
         private static System.Timers.Timer timer;
@@ -136,8 +137,10 @@ namespace SerialPortMonitor
             {
                 try
                 {
+                    TcpClient oldClient = tcpClient;
                     tcpClient = tcpListener.AcceptTcpClient();
                     networkStream = tcpClient.GetStream();
+                    oldClient?.Close();
 
                     ReportCurrentComPorts();
                     Console.WriteLine("Client connected.");
@@ -252,7 +255,7 @@ namespace SerialPortMonitor
                                 if (!serialPorts.ContainsKey(portName))
                                 {
                                     Console.WriteLine("Port " + portName + " not available. onRemove");
-                                    return;
+                                    continue;
                                 }
 
                                 if (!serialPorts[portName].IsOpen)
@@ -299,9 +302,12 @@ namespace SerialPortMonitor
         {
             List<string> currentPorts = new List<string>();
 
-            foreach (var port in serialPorts.Keys)
+            lock (lockObj)
             {
-                currentPorts.Add(port);
+                foreach (var port in serialPorts.Keys)
+                {
+                    currentPorts.Add(port);
+                }
             }
 
             string jsonString = JsonConvert.SerializeObject(new { reportComPorts = currentPorts });
@@ -350,7 +356,10 @@ namespace SerialPortMonitor
                 try
                 {
                     byte[] buffer = Encoding.UTF8.GetBytes(data);
-                    networkStream.Write(buffer, 0, buffer.Length);
+                    lock (sendLock)
+                    {
+                        networkStream.Write(buffer, 0, buffer.Length);
+                    }
                 }
                 catch (Exception ex)
                 {

@@ -43,9 +43,7 @@ namespace SerialPortMonitor.Tests
             using (Bridge bridge = new Bridge())
             {
                 bridge.Connect(bridge.Port);
-                bridge.Send("{\"send\":{\"/dev/ttyUSB99\":[7]}}");
-                bridge.WaitFor("Port /dev/ttyUSB99 not available");
-                bridge.Send("{\"send\":{\"" + device.Port + "\":[65,0,255]}}");
+                bridge.Send("{\"send\":{\"/dev/ttyUSB99\":[7],\"" + device.Port + "\":[65,0,255]}}");
                 Assert.Equal(new byte[] { 65, 0, 255 }, device.Read(3));
             }
         }

@@ -22,11 +22,11 @@ namespace SerialPortMonitor.Tests
         }
 
         [Fact]
-        public void AnObjectThatDoesNotParseIsDropped()
+        public void WhatDoesNotParseIsDropped()
         {
             JsonStateMachine jsonStateMachine = new JsonStateMachine();
             Assert.Empty(jsonStateMachine.Feed("{oops}"));
-            Assert.Equal(1, (int)Assert.Single(jsonStateMachine.Feed("{\"a\":1}"))["a"]);
+            Assert.Equal(1, (int)Assert.Single(jsonStateMachine.Feed("} x{\"a\":1}"))["a"]);
         }
     }
 }
