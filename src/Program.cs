@@ -30,8 +30,7 @@ namespace SerialPortMonitor
 
         private static SerialPort TryOpenPort(string portName, int maxAttempts = 15)
         {
-            int attempt;
-            for (attempt = 1; attempt <= maxAttempts; attempt++)
+            for (int attempt = 1; attempt <= maxAttempts; attempt++)
             {
                 try
                 {
@@ -231,7 +230,7 @@ namespace SerialPortMonitor
                         Console.WriteLine("Error reading from socket: " + ex.Message);
                     }
                 }
-                System.Threading.Thread.Sleep(10);
+                Thread.Sleep(10);
             }
         }
 
@@ -239,8 +238,7 @@ namespace SerialPortMonitor
         {
             try
             {
-                var feedResult = jsonStateMachine.Feed(data);
-                foreach (JObject feedData in feedResult)
+                foreach (JObject feedData in jsonStateMachine.Feed(data))
                 {
                     JObject sendData = (JObject)feedData["send"];
                     if (sendData != null)
@@ -345,7 +343,7 @@ namespace SerialPortMonitor
                     SendData(jsonString);
                 }
 
-                System.Threading.Thread.Sleep(10);
+                Thread.Sleep(10);
             }
         }
 
