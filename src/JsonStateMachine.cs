@@ -62,11 +62,9 @@ namespace SerialPortMonitor
 
                         if (_bracketCount == 0)
                         {
-                            string jsonObject = _buffer.ToString();
                             try
                             {
-                                var jsonObj = JObject.Parse(jsonObject);
-                                results.Add(jsonObj);
+                                results.Add(JObject.Parse(_buffer.ToString()));
                                 _buffer.Clear();
                             }
                             catch (JsonException)
